@@ -8,7 +8,6 @@ using System.Web;
 
 using Decal.Adapter;
 using Decal.Adapter.Wrappers;
-using Vallara.DecalPlugins.Utilities;
 using Vallara.DecalPlugins.RadarService;
 
 
