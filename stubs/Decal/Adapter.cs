@@ -19,7 +19,7 @@ namespace Decal.Adapter {
 
         protected event EventHandler GraphicsReset;
 
-        protected virtual void Startup() { }
+        protected abstract void Startup();
         protected abstract void Shutdown();
 
         // Host side: Decal loads and unloads the plugin, and tells it when the device was reset.

@@ -67,6 +67,11 @@ namespace Decal.Adapter.Wrappers {
         public void RemoveHud(Hud hud) {
             Huds.Remove(hud);
         }
+
+        // Host side: a reset of the graphics device loses what the HUDs showed.
+        public void Reset() {
+            foreach (Hud hud in Huds) { hud.Clear(); }
+        }
     }
 
     /// <summary>

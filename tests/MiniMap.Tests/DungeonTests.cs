@@ -1,12 +1,26 @@
-using System;
+using System.IO;
 using System.Linq;
+using Decal.Adapter;
+using Decal.Filters;
+using Vallara.DecalPlugins.MiniMap.Example;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Vallara.DecalPlugins.MiniMap.Tests {
-    public class DungeonTests {
-        public DungeonTests() {
-            Sample.Load();
+    /// <summary>
+    /// The example's sample dungeon, served by the one FileService of this process.
+    /// </summary>
+    public class SampleFolder {
+        public SampleFolder() {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Sample.Write(folder);
+            CoreManager.Current.Filter<FileService>().Folder = folder;
         }
+    }
+
+    public class DungeonTests : IClassFixture<SampleFolder> {
+        public DungeonTests(SampleFolder sample) { }
 
         static string[] Edges(LandCell cell) {
             return cell.Edges.Select(e => e.Start + " " + e.End).ToArray();

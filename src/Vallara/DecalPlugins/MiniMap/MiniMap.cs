@@ -61,6 +61,17 @@ namespace Vallara.DecalPlugins.MiniMap {
         internal static void Debug(string text) {
         }
 
+        protected override void Startup() {
+            ticker = new TimerClass();
+            ticker.Timeout += TickerTimeout;
+            Core.PluginInitComplete += HandlePluginInitComplete;
+            Core.CharacterFilter.LoginComplete += HandleLoginComplete;
+            Core.CharacterFilter.Logoff += HandleLogoff;
+            Core.CharacterFilter.ChangePortalMode += HandleChangePortalMode;
+            Core.CommandLineText += HandleCommandLineText;
+            Comms.Received += HandleCommsReceived;
+        }
+
         protected override void Shutdown() {
             Comms.Received -= HandleCommsReceived;
         }
