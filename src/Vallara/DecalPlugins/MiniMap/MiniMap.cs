@@ -145,8 +145,8 @@ namespace Vallara.DecalPlugins.MiniMap {
                 
                 IntPtr physicsObject = Host.Actions.PhysicsObject(wOID);
                 // Reads the position as three floats at offset 0x84 and the landcell at 0x4C from
-                // the raw physics object; ToInt32 assumes a 32-bit process.
-                IntPtr pos = new IntPtr(physicsObject.ToInt32() + 0x84);
+                // the raw physics object; ToInt64 holds the address in a 32-bit or a 64-bit process.
+                IntPtr pos = new IntPtr(physicsObject.ToInt64() + 0x84);
                 byte[] posbytes = new byte[12]; Marshal.Copy(pos, posbytes, 0, 12);
                 double x = BitConverter.ToSingle(posbytes, 0);
                 double y = BitConverter.ToSingle(posbytes, 4);

@@ -66,7 +66,8 @@ namespace Vallara.DecalPlugins.MiniMap
     // Handles the low level bits of communication with the server
     static internal class Comms
     {
-        private const string Url = "http://www.minimap-server.example/ac/minimap.php";
+        // MINIMAP_URL, where it is set, points the plugin at another server.
+        private static readonly string Url = Environment.GetEnvironmentVariable("MINIMAP_URL") ?? "http://www.minimap-server.example/ac/minimap.php";
 
         static public event EventHandler<CommsReceivedEventArgs> Received;
 
