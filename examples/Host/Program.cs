@@ -51,6 +51,12 @@ namespace Vallara.DecalPlugins.MiniMap.Example {
                         core.WorldFilter.Place(PlayerId, PlayerName, Convert.ToInt32(w[1], 16), Number(w[2]), Number(w[3]), Number(w[4]));
                         if (w[0] == "portal") { core.CharacterFilter.ExitPortal(); }
                         break;
+                    case "place":
+                        core.WorldFilter.Place(Convert.ToInt32(w[1], 16), w[2], Convert.ToInt32(w[3], 16), Number(w[4]), Number(w[5]), Number(w[6]));
+                        break;
+                    case "select":
+                        core.Host.Actions.CurrentSelection = w[1] == "none" ? -1 : Convert.ToInt32(w[1], 16);
+                        break;
                     case "hotkey":
                         core.HotkeySystem.Press(w[1]);
                         break;

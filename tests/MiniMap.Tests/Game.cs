@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Vallara.DecalPlugins.MiniMap.Tests {
     /// <summary>
@@ -11,14 +13,10 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
     /// with the script on its standard input.
     /// </summary>
     static class Game {
-        internal static string[] Play(string script, string url = null) {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "Host.exe " + Temp()) {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            if (url != null) { start.EnvironmentVariables["MINIMAP_URL"] = url; }
+        internal static string[] Play(string script, NotesServer server = null) {
+            ProcessStartInfo start = Program("Host.exe " + Temp());
+            start.RedirectStandardInput = true;
+            if (server != null) { start.EnvironmentVariables["MINIMAP_URL"] = server.Url; }
             using (Process host = Process.Start(start)) {
                 host.StandardInput.Write(script);
                 host.StandardInput.Close();
@@ -35,6 +33,14 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
             return output.Where(line => line.StartsWith("lines: ")).ToArray();
         }
 
+        internal static ProcessStartInfo Program(string arguments) {
+            return new ProcessStartInfo("mono", arguments) {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+        }
+
         internal static string Temp() {
             return Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         }
@@ -47,6 +53,40 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
                 }
             }
             return colours;
+        }
+    }
+
+    /// <summary>
+    /// The notes server stand-in, started on a free local port.
+    /// </summary>
+    sealed class NotesServer : IDisposable {
+        private readonly Process server;
+
+        internal NotesServer() {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server = Process.Start(Game.Program("NotesServer.exe " + port));
+            server.StandardOutput.ReadLine();
+            Url = "http://127.0.0.1:" + port + "/ac/minimap.php";
+        }
+
+        internal string Url { get; private set; }
+
+        /// <summary>
+        /// Stops the server and gives the requests it got, a line each.
+        /// </summary>
+        internal string[] Requests() {
+            Dispose();
+            return server.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public void Dispose() {
+            if (!server.HasExited) {
+                server.Kill();
+                server.WaitForExit();
+            }
         }
     }
 }
