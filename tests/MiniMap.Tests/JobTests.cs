@@ -104,16 +104,17 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
         }
 
         /// <summary>
-        /// A quest on the selected statue, a trap (at the player, though the statue is selected) and a
-        /// note with nothing selected, after the player moved on to the ramp.
+        /// Once the login's getnotes is answered (the answer replaces the notes): a quest on the
+        /// selected statue, a trap (at the player, though the statue is selected) and a note with
+        /// nothing selected, after the player moved on to the ramp.
         /// </summary>
         [Fact]
         public void MarkingPostsTheNoteAddsABlipAndDrawsTheMarker() {
             string png = Game.Temp() + ".png";
             using (NotesServer server = new NotesServer()) {
-                string[] reports = Game.Reports(Game.Play("place 0x70000001 Statue 0x12340100 3 3 0\nselect 0x70000001\nchat @minimap quest\n"
+                string[] reports = Game.Reports(Game.Play("frames 60\nplace 0x70000001 Statue 0x12340100 3 3 0\nselect 0x70000001\nchat @minimap quest\n"
                     + "chat @minimap trap\nselect none\nmove 0x12340101 15 5 3\nchat @minimap note the ramp goes up\nhotkey MiniMap:Toggle\nsave " + png + "\n", server));
-                Assert.Equal(new[] { "none", "none", "none", "MapQuest=1", "MapQuest=1 MapTrap=1", "MapQuest=1 MapTrap=1", "MapQuest=1 MapTrap=1",
+                Assert.Equal(new[] { "none", "none", "none", "none", "MapQuest=1", "MapQuest=1 MapTrap=1", "MapQuest=1 MapTrap=1", "MapQuest=1 MapTrap=1",
                     "MapNote=1 MapQuest=1 MapTrap=1", "MapNote=1 MapQuest=1 MapTrap=1", "MapNote=1 MapQuest=1 MapTrap=1" },
                     reports.Select(r => r.Split('|')[1].Substring(8).Trim()));
                 Assert.Equal(new[] {
