@@ -32,10 +32,11 @@ namespace Decal.Adapter.Wrappers {
 
         /// <summary>
         /// The game's own memory of the object: its landcell at 0x4C and its position as three
-        /// floats at 0x84.
+        /// floats at 0x84. An object that is not in the world has none, and gives IntPtr.Zero.
         /// </summary>
         public IntPtr PhysicsObject(int id) {
             WorldObject o = CoreManager.Current.WorldFilter[id];
+            if (o == null) { return IntPtr.Zero; }
             IntPtr memory;
             if (!physicsObjects.TryGetValue(id, out memory)) {
                 memory = Marshal.AllocHGlobal(0x90);

@@ -127,9 +127,13 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
             Assert.Superset(new[] { Color.Yellow.ToArgb(), Color.Magenta.ToArgb(), Color.FromArgb(0, 192, 192).ToArgb() }.ToHashSet(), colours);
         }
 
+        /// <summary>
+        /// The selected 0x70000009 is not in the world (as a carried item), so it has no physics
+        /// object and no place to mark.
+        /// </summary>
         [Fact]
-        public void TheCommandAloneGivesHelpOtherWordsAddNothingAndOtherChatIsNotEaten() {
-            string[] output = Game.Play("chat @minimap\nchat /MiniMap\nchat @minimap dance\nchat hello there\n");
+        public void TheCommandAloneGivesHelpOtherWordsOrAnObjectOutOfTheWorldAddNothingAndOtherChatIsNotEaten() {
+            string[] output = Game.Play("chat @minimap\nchat /MiniMap\nchat @minimap dance\nselect 0x70000009\nchat @minimap quest\nchat hello there\n");
             string[] help = output.Where(line => line.StartsWith("<MiniMap> Use") || line.StartsWith("<Minimap> Use")).ToArray();
             Assert.Equal(4, help.Length);
             Assert.Equal(new[] { "You say, \"hello there\"" }, output.Where(line => line.StartsWith("You say")));

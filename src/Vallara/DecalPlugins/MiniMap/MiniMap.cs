@@ -144,6 +144,8 @@ namespace Vallara.DecalPlugins.MiniMap {
                 }
                 
                 IntPtr physicsObject = Host.Actions.PhysicsObject(wOID);
+                // An object with no physics object, such as a carried item, has no place to mark.
+                if (physicsObject == IntPtr.Zero) { return; }
                 // Reads the position as three floats at offset 0x84 and the landcell at 0x4C from
                 // the raw physics object; ToInt64 holds the address in a 32-bit or a 64-bit process.
                 IntPtr pos = new IntPtr(physicsObject.ToInt64() + 0x84);
