@@ -86,8 +86,9 @@ namespace Decal.Adapter.Wrappers {
             Image = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
         }
 
-        // Host side: where the HUD is and what it shows.
         public Rectangle Region { get; private set; }
+
+        // Host side: what the HUD shows.
         public Bitmap Image { get; private set; }
 
         public bool Enabled { get; set; }

@@ -46,7 +46,7 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
             Assert.Null(dungeon[0x12340102]);
 
             dungeon.LoadAll();
-            Assert.Equal(new uint[] { 0x12340100, 0x12340101, 0x12340102 }, dungeon.LandcellIDs.OrderBy(id => id));
+            Assert.Equal(new uint[] { 0x12340100, 0x12340101, 0x12340102, 0x12340103 }, dungeon.LandcellIDs.OrderBy(id => id));
         }
 
         [Fact]

@@ -72,12 +72,16 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
             }, reports);
         }
 
+        /// <summary>
+        /// Room D, apart from the rest, makes a map of another size.
+        /// </summary>
         [Fact]
-        public void TheMapShowsTheFloorWithItsWallsAndThePlayerAndGoesWhenToggledAgain() {
+        public void TheMapShowsTheFloorWithItsWallsAndThePlayerFitsTheCellsSeenAndGoesWhenToggledAgain() {
             string png = Game.Temp() + ".png";
-            string[] reports = Game.Reports(Game.Play("hotkey MiniMap:Toggle\nsave " + png + "\nhotkey MiniMap:Toggle\n"));
+            string[] reports = Game.Reports(Game.Play("hotkey MiniMap:Toggle\nsave " + png + "\nportal 0x12340103 2 22 0\nframes 1\nhotkey MiniMap:Toggle\n"));
             Assert.EndsWith("hud: 700x233 at 50,183", reports[1]);
-            Assert.EndsWith("hud: none", reports[3]);
+            Assert.EndsWith("hud: 500x500 at 150,50", reports[4]);
+            Assert.EndsWith("hud: none", reports[5]);
             Assert.Superset(new[] { Red, Grey, Blue }.ToHashSet(), Game.Colours(png));
         }
 

@@ -532,7 +532,9 @@ namespace Vallara.DecalPlugins.MiniMap {
                 // Centres the bitmap within the 3D region.
                 Rectangle b = new Rectangle((Host.Actions.Region3D.Width - bmpMap.Width) / 2 + Host.Actions.Region3D.Left, (Host.Actions.Region3D.Height - bmpMap.Height) / 2 + Host.Actions.Region3D.Top, bmpMap.Width, bmpMap.Height);
 
-                if (hud == null) {
+                // A map of another size, such as one built in another cell, needs a HUD of its size.
+                if (hud == null || hud.Region != b) {
+                    DestroyHud();
                     hud = Host.Render.CreateHud(b);
                 }
 
