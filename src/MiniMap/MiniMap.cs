@@ -458,8 +458,7 @@ namespace MiniMap
 
         /// <summary>
         /// Breadth-first search over the neighbour lists, starting at fromHere. It returns every
-        /// reachable cell once. It throws if a reached id is not already in _cells, so LoadAll runs
-        /// first in BuildMap.
+        /// reachable cell once, and loads a reached cell that is not already in _cells.
         /// </summary>
         internal System.Collections.ObjectModel.ReadOnlyCollection<LandCell> VisibleCells(int fromHere)
         {
@@ -475,6 +474,7 @@ namespace MiniMap
                 foreach (int i in this[current].VisibleCells)
                 {
                     temp = _landblock + i;
+                    LoadCell(temp);
                     if (!cellsToCheck.Contains(temp) && !checkedCells.Contains(temp))
                         cellsToCheck.Enqueue(temp);
                 }

@@ -50,10 +50,12 @@ namespace Vallara.DecalPlugins.MiniMap.Tests {
         }
 
         [Fact]
-        public void VisibleCellsReachesEachLinkedCellOnce() {
+        public void VisibleCellsReachesEachLinkedCellOnceLoadedOrNot() {
             Dungeon dungeon = new Dungeon(0x12340100);
             dungeon.LoadAll();
             Assert.Equal(new uint[] { 0x12340100, 0x12340101, 0x12340102 }, dungeon.VisibleCells(0x12340100).Select(c => c.ID));
+            // Before LoadAll, room C is seen from the ramp but not loaded.
+            Assert.Equal(new uint[] { 0x12340100, 0x12340101, 0x12340102 }, new Dungeon(0x12340100).VisibleCells(0x12340100).Select(c => c.ID));
         }
 
         [Fact]

@@ -97,6 +97,8 @@ namespace Vallara.DecalPlugins.MiniMap {
 
 				foreach (uint visibleCell in this[currentCell].VisibleCells) {
 					uint candidate = _landblock + visibleCell;
+					// A cell seen but not loaded yet is loaded here, so this does not need LoadAll.
+					LoadCell(candidate);
 
 					// Checking both the queue and the visited list keeps each cell to one visit
 					// when cells see each other.
