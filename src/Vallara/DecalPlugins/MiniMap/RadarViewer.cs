@@ -160,7 +160,7 @@ namespace Vallara.DecalPlugins.MiniMap
             newData = new CommsData();
             newData.Command = command;
             newData.Content = content;
-            PendingUpload.Enqueue(newData);
+            lock (PendingUpload) { PendingUpload.Enqueue(newData); }
 
             ThreadStart start;
             Thread thread;
@@ -181,7 +181,7 @@ namespace Vallara.DecalPlugins.MiniMap
 
             try
             {
-                thisPost = PendingUpload.Dequeue();
+                lock (PendingUpload) { thisPost = PendingUpload.Dequeue(); }
                 // The command travels in the query string and the fields in the form body.
                 request = System.Net.WebRequest.Create(Url + "?" + thisPost.Command);
                 request.Method = "POST";
