@@ -74,6 +74,11 @@ namespace Vallara.DecalPlugins.MiniMap {
 
         protected override void Shutdown() {
             Comms.Received -= HandleCommsReceived;
+            Core.CharacterFilter.ChangePortalMode -= HandleChangePortalMode;
+            Core.CommandLineText -= HandleCommandLineText;
+            HideMapWindow();
+            if (this.Core.HotkeySystem != null) { this.Core.HotkeySystem.Hotkey -= HandleHotkey; }
+            if (radar != null) { radar.LandcellChanged -= HandleLandcellChanged; }
         }
 
         private void HandleChangePortalMode(object sender, ChangePortalModeEventArgs e) {
@@ -371,10 +376,10 @@ namespace Vallara.DecalPlugins.MiniMap {
                 Pen blue, green;
                 foreach (LandCell lc in playerCells) {
                     foreach (Edge edge in lc.Edges) {
-                        minx = edge.Start.X < minx ? edge.Start.X : (edge.End.X < minx ? edge.End.X : minx);
-                        maxx = edge.Start.X > maxx ? edge.Start.X : (edge.End.X > maxx ? edge.End.X : maxx);
-                        miny = edge.Start.Y < miny ? edge.Start.Y : (edge.End.Y < miny ? edge.End.Y : miny);
-                        maxy = edge.Start.Y > maxy ? edge.Start.Y : (edge.End.Y > maxy ? edge.End.Y : maxy);
+                        minx = Math.Min(minx, Math.Min(edge.Start.X, edge.End.X));
+                        maxx = Math.Max(maxx, Math.Max(edge.Start.X, edge.End.X));
+                        miny = Math.Min(miny, Math.Min(edge.Start.Y, edge.End.Y));
+                        maxy = Math.Max(maxy, Math.Max(edge.Start.Y, edge.End.Y));
                     }
                 }
 
@@ -397,7 +402,9 @@ namespace Vallara.DecalPlugins.MiniMap {
                     height = (int)((maxy - miny) * width / (maxx - minx));
                 }
                 
+                Bitmap previous = bmpMap;
                 bmpMap = new Bitmap(width, height);
+                if (previous != null) { previous.Dispose(); }
 
                 Graphics g = Graphics.FromImage(bmpMap);
 
@@ -492,6 +499,7 @@ namespace Vallara.DecalPlugins.MiniMap {
                 if (playerz > drawMapZ - 6 && playerz < drawMapZ + 5.5f) {
                     g.FillEllipse(new System.Drawing.SolidBrush(Color.Red), (float)Host.Actions.LocationX - 0.8f, (float)Host.Actions.LocationY - 0.8f, 1.6f, 1.6f);
                 }
+                g.Dispose();
             } catch (Exception ex) { Debug(ex.Message + "\n" + ex.StackTrace); }
         }
 

@@ -207,6 +207,10 @@ namespace Vallara.DecalPlugins.MiniMap
 
                 string ret = reader.ReadToEnd();
 
+                reader.Close();
+                dataOut.Close();
+                response.Close();
+
                 // Copying the delegate first avoids a race with unsubscription. Handlers run on
                 // this worker thread, not the caller's.
                 EventHandler<CommsReceivedEventArgs> handler = Received;
@@ -214,10 +218,6 @@ namespace Vallara.DecalPlugins.MiniMap
                 {
                     handler(null, new CommsReceivedEventArgs(ret));
                 }
-
-                reader.Close();
-                dataOut.Close();
-                response.Close();
             }
             catch (Exception) { }
         }
