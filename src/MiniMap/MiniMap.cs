@@ -155,8 +155,12 @@ namespace MiniMap
         private void OnLandcellChanged(object source, LandcellChangedEventArgs e)
         {
             RefreshMap();
+            // The map can change size, or go with the dungeon, so the HUD is made again from it.
             if (_mapOpen)
+            {
+                DestroyHud();
                 BuildMap();
+            }
         }
 
         private void RefreshMap()
@@ -289,7 +293,10 @@ namespace MiniMap
                 height = (int)(d * a / c);
 
             Size sizeInMeters = new Size((int)(Math.Round(maxX) - Math.Round(minX)) + 2, (int)(Math.Round(maxY) - Math.Round(minY)) + 2);
+            Bitmap previous = _bmpMap;
             _bmpMap = new Bitmap(width, height);
+            if (previous != null)
+                previous.Dispose();
             Graphics gMap = Graphics.FromImage(_bmpMap);
 
             gMap.Clear(Color.Black);
@@ -318,7 +325,11 @@ namespace MiniMap
 
             // The player dot is drawn only when the player is on the floor band being shown.
             if (Host.Actions.LocationZ >= (_drawMapZ - 3) && Host.Actions.LocationZ <= (_drawMapZ + 3))
-                gMap.FillEllipse(new SolidBrush(Color.Red), (float)Host.Actions.LocationX - 0.8f, (float)Host.Actions.LocationY - 0.8f, 1.6f, 1.6f);
+                using (SolidBrush playerBrush = new SolidBrush(Color.Red))
+                    gMap.FillEllipse(playerBrush, (float)Host.Actions.LocationX - 0.8f, (float)Host.Actions.LocationY - 0.8f, 1.6f, 1.6f);
+
+            gMap.Dispose();
+            edgePen.Dispose(); visitedPen.Dispose(); rectPen.Dispose();
         }
 
         private void DrawHud()
